@@ -113,8 +113,8 @@ public sealed class SelfUpdateTests : IDisposable
             Assert.Equal(
                 new LauncherRelease("2.0.0", "launcher/WelveVel.exe", 200_000, new string('a', 64)),
                 await SelfUpdate.FetchAsync(http, Config.VerifyRelease, CancellationToken.None));
-            served = (byte[])json.Clone();
-            served[^3] ^= 1;
+            // One byte changed, the manifest still well-formed: "2.0.1" for "2.0.0".
+            served = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(json).Replace("2.0.0", "2.0.1"));
             Assert.Null(await SelfUpdate.FetchAsync(http, Config.VerifyRelease, CancellationToken.None));
         }
         finally
