@@ -119,8 +119,9 @@ public static class ProgressText
         // 10 MB and above show whole MB.
         var tenths = total >= mb * 10 ? 1.0 : 10.0;
         var point = tenths == 1.0 ? "0" : "0.0";
-        // done is floored but total is rounded by formatting: 3.47 of 8 MB gives "3.4 of 8.0 MB".
-        var value = Math.Floor(done / mb * tenths) / tenths;
+        // done is floored but total is rounded by formatting: 3.47 of 8 MB gives "3.4 of 8.0 MB";
+        // a finished download shows done rounded as the total is, so it reads complete.
+        var value = done == total ? total / mb : Math.Floor(done / mb * tenths) / tenths;
         return value.ToString(point, P) + Of + (total / mb).ToString(point, P) + " MB";
     }
 

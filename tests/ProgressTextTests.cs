@@ -8,6 +8,8 @@ public class ProgressTextTests
         Loc.Current = Loc.Default;
         Assert.Equal("416 of 980 KB", ProgressText.Line(425_984, 1_003_520, 0));
         Assert.Equal("3.4 of 8.0 MB · 312 KB/s · ~15 s", ProgressText.Line(3_638_558, 8_388_608, 319_488));
+        // 25.7 MB done of 25.7 MB: complete, not "25 of 26 MB".
+        Assert.Equal("26 of 26 MB", ProgressText.Line(26_948_403, 26_948_403, 0));
     }
 
     [Fact]
