@@ -28,8 +28,8 @@ public static class News
 
     // === JSON helpers & validation ==============================================================
 
-    private static string Str(JsonElement o, string nome)
-        => o.TryGetProperty(nome, out var v) && v.ValueKind == JsonValueKind.String
+    private static string Str(JsonElement o, string name)
+        => o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? "" : "";
 
     // === Fetch ==================================================================================
@@ -106,9 +106,9 @@ public static class News
             // A fractional number or one outside Int64 fails TryGetInt64 and leaves 0.
             if (news.TryGetProperty("published_at", out var v) &&
                 v.ValueKind == JsonValueKind.Number &&
-                v.TryGetInt64(out var long_out))
+                v.TryGetInt64(out var seconds))
             {
-                publishedAt = long_out;
+                publishedAt = seconds;
             }
             // Both checks apply to the trimmed values; an empty summary is still accepted.
             if (title.Length == 0 || !IsSafeUrl(urlStr))
