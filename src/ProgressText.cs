@@ -76,7 +76,7 @@ public static class ProgressText
     /// <summary>
     /// Loc.Culture sets the decimal separator in every figure.
     /// </summary>
-    private static CultureInfo P => Loc.Culture;
+    private static CultureInfo Culture => Loc.Culture;
 
     // The word separating the two amounts comes from the UI language's resources.
     private static string Of => " " + Loc.T("of") + " ";
@@ -113,7 +113,7 @@ public static class ProgressText
         if (total < mb)
         {
             // KB rounded up, so an early 416 KB reads "416 of 980 KB"
-            return Math.Ceiling(done / kb).ToString("0", P) + Of + Math.Ceiling(total / kb).ToString("0", P) + " KB";
+            return Math.Ceiling(done / kb).ToString("0", Culture) + Of + Math.Ceiling(total / kb).ToString("0", Culture) + " KB";
         }
         // done rounded down to tenths while the total is small; totals of
         // 10 MB and above show whole MB.
@@ -122,7 +122,7 @@ public static class ProgressText
         // done is floored but total is rounded by formatting: 3.47 of 8 MB gives "3.4 of 8.0 MB";
         // a finished download shows done rounded as the total is, so it reads complete.
         var value = done == total ? total / mb : Math.Floor(done / mb * tenths) / tenths;
-        return value.ToString(point, P) + Of + (total / mb).ToString(point, P) + " MB";
+        return value.ToString(point, Culture) + Of + (total / mb).ToString(point, Culture) + " MB";
     }
 
     /// <summary>Whole kilobytes per second ("312 KB/s", at least "1 KB/s"); from 1 MB/s on
@@ -138,10 +138,10 @@ public static class ProgressText
         const double kb = 1024.0, mb = 1024.0 * 1024.0;
         if (bytesPerSecond >= mb)
         {
-            return (bytesPerSecond / mb).ToString("0.0", P) + " MB/s";
+            return (bytesPerSecond / mb).ToString("0.0", Culture) + " MB/s";
         }
         // Example: 200 B/s rounds to 0 KB and is shown as "1 KB/s".
-        return Math.Max(1, Math.Round(bytesPerSecond / kb)).ToString("0", P) + " KB/s";
+        return Math.Max(1, Math.Round(bytesPerSecond / kb)).ToString("0", Culture) + " KB/s";
     }
 
     /// <summary>"~7 s" / "~4 min" / "~1 h" / "~2 h 15 min" / "" while unknown.</summary>
