@@ -96,7 +96,7 @@ public static class Program
     /// Handles each report on the reporting thread, so reports come in order, one at a time
     /// (Progress&lt;T&gt; would post them to the thread pool).
     /// </summary>
-    private sealed class InOrderProgress(Action<UpdateProgress> handler) : IProgress<UpdateProgress>
+    internal sealed class InOrderProgress(Action<UpdateProgress> handler) : IProgress<UpdateProgress>
     {
         public void Report(UpdateProgress value) => handler(value);
     }

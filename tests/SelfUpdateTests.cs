@@ -32,7 +32,7 @@ public sealed class SelfUpdateTests : IDisposable
         using var http = site.Client();
         var reports = new List<UpdateProgress>();
 
-        var ok = await SelfUpdate.ApplyAsync(http, release, Exe, new Collect(reports), CancellationToken.None);
+        var ok = await SelfUpdate.ApplyAsync(http, release, Exe, new Program.InOrderProgress(reports.Add), CancellationToken.None);
 
         Assert.True(ok);
         Assert.Equal("bytes=50000-", range);
@@ -50,7 +50,7 @@ public sealed class SelfUpdateTests : IDisposable
         using var site = new LocalSite(ctx => LocalSite.Send(ctx, _newExe));
         using var http = site.Client();
 
-        var ok = await SelfUpdate.ApplyAsync(http, release, Exe, new Collect([]), CancellationToken.None);
+        var ok = await SelfUpdate.ApplyAsync(http, release, Exe, new Program.InOrderProgress(_ => { }), CancellationToken.None);
 
         Assert.False(ok);
         Assert.False(File.Exists(SelfUpdate.PartPath(Exe, release)));
@@ -120,11 +120,5 @@ public sealed class SelfUpdateTests : IDisposable
         {
             Environment.SetEnvironmentVariable("WELVEVEL_RELEASE_KEY", null);
         }
-    }
-
-    /// <summary>Keeps each report as it is made.</summary>
-    private sealed class Collect(List<UpdateProgress> reports) : IProgress<UpdateProgress>
-    {
-        public void Report(UpdateProgress value) => reports.Add(value);
     }
 }
